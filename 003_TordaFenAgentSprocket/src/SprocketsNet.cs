@@ -351,7 +351,12 @@ namespace TordaFen.Agent.Sprocket
             {
                 try
                 {
-                    xmlDoc = new XPathDocument(contentXmlFile);
+                    // Read through the file itself rather than as a URI, which would turn the
+                    // backslashes of a path into separators where they are part of a file name.
+                    using (FileStream contentStream = contentFile.OpenRead())
+                    {
+                        xmlDoc = new XPathDocument(contentStream);
+                    }
                 }
                 catch (XmlException)
                 {
