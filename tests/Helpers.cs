@@ -19,10 +19,21 @@ namespace Tests
 			get { return AppDomain.CurrentDomain.BaseDirectory; }
 		}
 
+		static readonly string TestRoot = Path.Combine(Path.GetTempPath(), "torritix-tests");
+
+		static Helpers()
+		{
+			// The folders of the last run go.
+			if (Directory.Exists(TestRoot))
+			{
+				Directory.Delete(TestRoot, true);
+			}
+		}
+
 		/// <summary>A new empty folder, in lower case so that it survives MacroReplace.</summary>
 		public static string NewFolder()
 		{
-			string dir = Path.Combine(Path.GetTempPath(), "torritix-" + Guid.NewGuid().ToString("N"));
+			string dir = Path.Combine(TestRoot, Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(dir);
 			return dir;
 		}
