@@ -3,7 +3,6 @@
 // Only Win32_SystemEnclosure is answered: one enclosure whose SerialNumber is the machine's chassis
 // serial from /sys/class/dmi/id/chassis_serial, or no enclosure where that file can't be read.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 
