@@ -203,8 +203,8 @@ namespace htmlEdit
 			{
 				m_country = "ctna";
 				string line;
-				StreamReader sr = new StreamReader (m_sdr);
 				bool done= false;
+				using (StreamReader sr = new StreamReader (m_sdr))
 				while(done == false)
 				{
 					line = sr.ReadLine();
@@ -222,7 +222,6 @@ namespace htmlEdit
 						m_country = values[2];
 					}
 				}
-				sr.Close();
 			}
 			catch(Exception)
 			{
@@ -236,8 +235,8 @@ namespace htmlEdit
 			{
 				m_company = "na";
 				string line;
-				StreamReader sr = new StreamReader (m_sdr);
 				bool done= false;
+				using (StreamReader sr = new StreamReader (m_sdr))
 				while(done == false)
 				{
 					line = sr.ReadLine();
@@ -254,7 +253,6 @@ namespace htmlEdit
 						m_company = values[2];
 					}
 				}
-				sr.Close();
 			}
 			catch(Exception)
 			{
