@@ -385,10 +385,11 @@ namespace TordaFen.Agent.Sprocket
 
                 foreach (DirectoryInfo folderInfo in dirInfo.GetDirectories())
                 {
-                    // Folder names are read as "guid.version"; a name with no dot makes index 1
-                    // throw IndexOutOfRangeException, and any part after a second dot is dropped
+                    // Folder names are read as "guid.version"; a folder whose name has no dot is
+                    // not a message and is skipped, and any part after a second dot is dropped
                     // from Version and the file name.
                     splitContentFile = folderInfo.Name.Split('.');
+                    if (splitContentFile.Length < 2) continue;
                     scItem = new SSContentItem();
                     scItem.Guid = splitContentFile[0];
                     scItem.Version = splitContentFile[1];
