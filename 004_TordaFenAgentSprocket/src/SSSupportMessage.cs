@@ -699,8 +699,9 @@ namespace TordaFen.Agent.Sprocket
                 messageKey = Registry.CurrentUser.CreateSubKey( userRootPath );
                 if ( messageKey == null )
                 {
-                    return (uint) Default_SlowFreqHours;
+                    return (uint) Default_SlowFreqHours * 60 * 60 * 1000;
                 }
+                messageKey.Close();
             }
 
             if ( String.Compare( wakeStr, "" ) == 0 )
@@ -718,7 +719,7 @@ namespace TordaFen.Agent.Sprocket
             catch (Exception)
             {
                 LogError( "Exception occurred converting WakeDate " + wakeStr.ToString() + " to DateTime" );
-                return (uint) Default_SlowFreqHours;
+                return (uint) Default_SlowFreqHours * 60 * 60 * 1000;
             }
 
             // check if it's ok to pull content

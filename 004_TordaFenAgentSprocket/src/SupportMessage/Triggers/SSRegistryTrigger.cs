@@ -199,7 +199,7 @@ namespace TordaFen.Agent.Sprocket.SupportMessage.Triggers
             try
             {
                 Logger(Info_Type, "Registry Trigger - Executing the following command: ["+startinfo.FileName+" "+startinfo.Arguments+"]");
-                Process.Start(startinfo);
+                Process.Start(startinfo).Dispose();
             }
             catch (Win32Exception e)
             {
@@ -306,6 +306,10 @@ namespace TordaFen.Agent.Sprocket.SupportMessage.Triggers
                         {
                             Logger(Info_Type, "SSRegistryTrigger - Prequalification check for DELKEY : " + _registrySubName + "\\" + SubKey+" passed.");
                             bret = true;
+                        }
+                        else
+                        {
+                            registryKey.Close();
                         }
                     }
                 break;
@@ -684,6 +688,8 @@ namespace TordaFen.Agent.Sprocket.SupportMessage.Triggers
             bool isWatching= false;
             WaitHandle[] waitHandles = new WaitHandle[] { eventNotify, _eventTerminate };
 
+            try
+            {
             UpdateState();
 
             while (!_eventTerminate.WaitOne(0, true))
@@ -738,12 +744,18 @@ namespace TordaFen.Agent.Sprocket.SupportMessage.Triggers
                     UpdateState();
                 }
             }
-
-            // Only a handle that is still open gets closed here. On the failure path it was
-            // already closed and zeroed.
+            }
+            finally
+            {
+            // Only a handle that is still open gets closed here, also when an exception ends the
+            // loop. On the failure path it was already closed and zeroed. Closing it ends its
+            // notification, so the events of this run are released after it.
             if (registryKeyHandle != IntPtr.Zero)
             {
                 RegCloseKey(registryKeyHandle);
+            }
+            eventNotify.Close();
+            mre.Close();
             }
             Logger(Debug_Type, "Registry Monitor thread for " + _registrySubName + " is quitting");
         }
