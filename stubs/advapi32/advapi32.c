@@ -3,7 +3,7 @@
  * under Mono off Windows. It works on Mono's registry store: one folder per key, its name
  * lowercased, values in values.xml; HKEY_CURRENT_USER is $HOME/.mono/registry/CurrentUser and
  * HKEY_LOCAL_MACHINE is LocalMachine under $MONO_REGISTRY_PATH, else /etc/mono/registry.
- * Built by 004_TordaFenAgentSprocket/TordaFen.Agent.Sprocket.csproj into libadvapi32.so beside
+ * Built by TordaFen.Agent.Sprocket/TordaFen.Agent.Sprocket.csproj into libadvapi32.so beside
  * TordaFen.Agent.Sprocket.dll. The event handed to RegNotifyChangeKeyValue is a Mono wait
  * handle; it is set through the embedding API that the mono executable exports. */
 #include <ctype.h>

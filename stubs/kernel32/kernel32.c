@@ -1,6 +1,6 @@
 /* Stand-in for the two INI functions of the Windows kernel32 library that htmlEdit calls
  * (GetPrivateProfileString, WritePrivateProfileString), for running under Mono off Windows.
- * Built by 001_htmlEdit/htmlEdit.csproj into libkernel32.so beside htmlEdit.exe.
+ * Built by htmlEdit/htmlEdit.csproj into libkernel32.so beside htmlEdit.exe.
  * A path is used as given; only when no file has that name but one exists with the
  * backslashes read as folder separators is that one used. */
 #define _GNU_SOURCE
