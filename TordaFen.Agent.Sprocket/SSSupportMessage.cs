@@ -640,7 +640,7 @@ namespace TordaFen.Agent.Sprocket
 		{
             string userRootPath = m_context.GetFullRegPath( "Message" );
 
-            uint slowFreqHours = (uint) Default_SlowFreqHours;
+            uint slowFreqHours = Default_SlowFreqHours;
             uint slowFreqMinutes = 0;
 
             // check to see if the LowFreqHours registry key exists
@@ -699,7 +699,7 @@ namespace TordaFen.Agent.Sprocket
                 messageKey = Registry.CurrentUser.CreateSubKey( userRootPath );
                 if ( messageKey == null )
                 {
-                    return (uint) Default_SlowFreqHours * 60 * 60 * 1000;
+                    return Default_SlowFreqHours * 60 * 60 * 1000;
                 }
                 messageKey.Close();
             }
@@ -718,8 +718,8 @@ namespace TordaFen.Agent.Sprocket
             }
             catch (Exception)
             {
-                LogError( "Exception occurred converting WakeDate " + wakeStr.ToString() + " to DateTime" );
-                return (uint) Default_SlowFreqHours * 60 * 60 * 1000;
+                LogError( "Exception occurred converting WakeDate " + wakeStr + " to DateTime" );
+                return Default_SlowFreqHours * 60 * 60 * 1000;
             }
 
             // check if it's ok to pull content
@@ -777,7 +777,7 @@ namespace TordaFen.Agent.Sprocket
                 }
                 catch ( System.ComponentModel.Win32Exception e ) 
                 {
-                    LogError("Can not execute:" + messagePath + " - exception: " + e.Message.ToString());
+                    LogError("Can not execute:" + messagePath + " - exception: " + e.Message);
                     return false;
                 }
                 
@@ -841,7 +841,7 @@ namespace TordaFen.Agent.Sprocket
                 }
                 catch ( System.ComponentModel.Win32Exception e )
                 {
-                    LogError( "Can not execute:" + messagePath + " - exception: " + e.Message.ToString() );
+                    LogError( "Can not execute:" + messagePath + " - exception: " + e.Message );
                     return false;
                 }
             }

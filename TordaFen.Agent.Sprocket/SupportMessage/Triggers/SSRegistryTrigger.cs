@@ -203,7 +203,7 @@ namespace TordaFen.Agent.Sprocket.SupportMessage.Triggers
             }
             catch (Win32Exception e)
             {
-                Logger(Error_Type, "Cannot execute:" + cmd + " - exception: " + e.Message.ToString());
+                Logger(Error_Type, "Cannot execute:" + cmd + " - exception: " + e.Message);
                 return false;
             }
 
@@ -233,7 +233,7 @@ namespace TordaFen.Agent.Sprocket.SupportMessage.Triggers
                 {
                     if (retry == true)
                     {
-                        timer = new System.Threading.Timer(new TimerCallback(OnTimerEvent), (object)this, 300, 0);
+                        timer = new System.Threading.Timer(new TimerCallback(OnTimerEvent), this, 300, 0);
                         mre.WaitOne();
                         timer.Dispose();
                         mre.Reset();
@@ -248,7 +248,7 @@ namespace TordaFen.Agent.Sprocket.SupportMessage.Triggers
                 {
                     if (retry == true)
                     {
-                        timer = new System.Threading.Timer(new TimerCallback(OnTimerEvent), (object)this, 300, 0);
+                        timer = new System.Threading.Timer(new TimerCallback(OnTimerEvent), this, 300, 0);
                         mre.WaitOne();
                         timer.Dispose();
                         mre.Reset();
@@ -611,7 +611,7 @@ namespace TordaFen.Agent.Sprocket.SupportMessage.Triggers
             }
             catch (Exception ex)
             {
-                Logger(Error_Type, "Exception in Registry Monitor thread for "+ _registrySubName + " - exception: " + ex.Message.ToString());
+                Logger(Error_Type, "Exception in Registry Monitor thread for "+ _registrySubName + " - exception: " + ex.Message);
                 OnError(ex);
             }
             // Clearing _thread is what makes IsMonitoring false, so Start can create a new thread
@@ -731,7 +731,7 @@ namespace TordaFen.Agent.Sprocket.SupportMessage.Triggers
                 {
                     // If the key cannot be opened or the registration fails, the loop waits 1000
                     // ms and tries again. The timer callback sets mre, which ends the wait.
-                    timer = new System.Threading.Timer(new TimerCallback(OnTimerEvent), (object)this, 1000, 0);
+                    timer = new System.Threading.Timer(new TimerCallback(OnTimerEvent), this, 1000, 0);
                     mre.WaitOne();
                     timer.Dispose();
                     mre.Reset();
