@@ -732,9 +732,7 @@ namespace TordaFen.Agent.Sprocket
             {
                 // compute the out of day diff
                 TimeSpan elapsed = wake.Subtract( now );
-                uint msElapsed = (uint) elapsed.TotalMilliseconds;
-
-                return msElapsed;
+                return (uint) elapsed.TotalMilliseconds;
             }
         }
         

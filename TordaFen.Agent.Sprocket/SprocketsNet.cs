@@ -171,11 +171,7 @@ namespace TordaFen.Agent.Sprocket
 
 		public string GetFullRegPath(string keypath)
 		{
-			string fullRegPath = "";
-
-			fullRegPath = ProviderRegpath + m_providerid + @"\users\" + m_username + @"\" + keypath;
-
-			return fullRegPath;
+			return ProviderRegpath + m_providerid + @"\users\" + m_username + @"\" + keypath;
 		}
 
 		public string GetContentDir(string contentIdentifier)

@@ -381,9 +381,7 @@ namespace TordaFen.Agent.Sprocket.SupportMessage.Triggers
                             // the catch in MonitorThread.
                             if (dataValue.ToString() != PreviousData)
                             {
-                                string exp = Data;
-                                RegexOptions options = RegexOptions.IgnoreCase;
-                                Regex regex = new Regex(exp, options);
+                                Regex regex = new Regex(Data, RegexOptions.IgnoreCase);
                                 bool bmatched = regex.IsMatch(dataValue.ToString());
 
                                 if (dataValue.ToString() != PreviousData)
