@@ -104,7 +104,7 @@ namespace TordaFen.Agent.Sprocket
                     // Get sub-key if appropriate
                     SupportMessage.Triggers.SSRegistryTrigger ssTrigger = null;
 
-                    if ( type == "1" || type == "2" )
+                    if ( type == SupportMessage.Triggers.SSRegistryTrigger.REG_TRIGGER_ADDKEY || type == SupportMessage.Triggers.SSRegistryTrigger.REG_TRIGGER_DELKEY )
                     {
                         // Pull off SubKey
                         string[] keys = keypath.Split('\\');
