@@ -804,23 +804,23 @@ namespace TordaFen.Agent.Sprocket
             // do not fire off event if slow/sync event is not defined
             String messagePath = "";
             String commandArgs = "";
-            String executionArgs = "";
+            String commandPrefName = "";
 
             if ( isSlowEvent )
             {
-                executionArgs = "TimerCmd";
+                commandPrefName = "TimerCmd";
                 LogDebug("About to run command due to slow timer.");
             }
             else
             {
-                executionArgs = "SyncCmd";
+                commandPrefName = "SyncCmd";
                 LogDebug("About to run command due to sync event.");
             }
 
             // do not fire off event if slow/sync event is not defined
-            if (m_context.GetProviderPrefAsString(RegistrySubkey, executionArgs, ref messagePath ))
+            if (m_context.GetProviderPrefAsString(RegistrySubkey, commandPrefName, ref messagePath ))
             {
-                if (!m_context.GetProviderPrefAsString(RegistrySubkey, executionArgs + "Args", ref commandArgs ))
+                if (!m_context.GetProviderPrefAsString(RegistrySubkey, commandPrefName + "Args", ref commandArgs ))
                 {
                     commandArgs = "";
                 }
