@@ -119,7 +119,7 @@ namespace htmlEdit
 					{
 						//	step 1 - open the file for editing....
 						string fileName = "";
-						string st = "";
+						string contents = "";
 						// Arguments are rejoined with single spaces so an unquoted path containing
 						// spaces still works. args[0] is the program itself.
 						for(int i = 1; i < args.Length; i++)
@@ -139,21 +139,21 @@ namespace htmlEdit
 						string otherCID = "cid=%xyzcid%";
 
 						StreamReader sr = new StreamReader (fileName);
-						st = sr.ReadToEnd();
+						contents = sr.ReadToEnd();
 						sr.Close();
 
 						//STEP 2 - replace things in the contents..
-						st = st.Replace(originalHost,m_host);
+						contents = contents.Replace(originalHost,m_host);
 
-						st = st.Replace(otherSTPossibilities,originalST);
+						contents = contents.Replace(otherSTPossibilities,originalST);
 
-						st = st.Replace(otherCtPossibilities, originalCt);
+						contents = contents.Replace(otherCtPossibilities, originalCt);
 
-						st = st.Replace(otherCID, originalCID);
+						contents = contents.Replace(otherCID, originalCID);
 
 						//write out to the file...
 						StreamWriter sw = new StreamWriter(fileName);
-						sw.Write(st);
+						sw.Write(contents);
 						sw.Close();
 					}
 
