@@ -108,7 +108,7 @@ namespace htmlEdit
 				string[] args = Environment.GetCommandLineArgs(); 
 				if(args.Length > 1)
 				{
-					string fileIni = Application.StartupPath + "\\config.ini";;
+					string fileIni = Application.StartupPath + "\\config.ini";
 
 					//get host from the ini....
 					m_host = ReadIniString(fileIni,"Default","host");
