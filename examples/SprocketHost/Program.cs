@@ -1,5 +1,5 @@
 // The agent service's part, and no more: it creates the message sprocket for a user and a
-// provider and calls its jobs as the service would.
+// provider and calls it as the service would.
 using System;
 using TordaFen.Agent.Sprocket;
 
