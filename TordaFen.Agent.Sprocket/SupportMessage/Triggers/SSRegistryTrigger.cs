@@ -332,7 +332,6 @@ namespace TordaFen.Agent.Sprocket.SupportMessage.Triggers
                             if (dataValue != null)
                             {
                                 Logger(Info_Type, "SSRegistryTrigger - Prequalification check for ADDVAL : " + _registrySubName + "\\" + SubKey + "\\" + Value+" passed.");                                
-                                registryKey.Close();
                                 bret = true;                                
                             }
                         }
